@@ -19,6 +19,8 @@ class Lanzador : Form
 {
     private const string URL_BASE = "https://updates.example/archivos/cliente/";
     private const string CACHE = "lanzador.cache";
+    // \\?\ lets long paths pass on Windows; where the separator is '/' (Mono) it is no path at all.
+    private static readonly string PREFIJO_LARGO = Path.DirectorySeparatorChar == '\\' ? @"\\?\" : "";
 
     private readonly string raiz;
     private readonly string exePropio;
@@ -29,7 +31,7 @@ class Lanzador : Form
     [STAThread]
     static void Main()
     {
-        // These switches let .NET Framework accept the \\?\ paths built by Local; they are set
+        // These switches let .NET Framework accept the \\?\ paths built by Local on Windows; they are set
         // first so they are in place before any path is handled.
         AppContext.SetSwitch("Switch.System.IO.UseLegacyPathHandling", false);
         AppContext.SetSwitch("Switch.System.IO.BlockLongPaths", false);
@@ -103,7 +105,7 @@ class Lanzador : Form
         });
     }
 
-    // ruta local del archivo, con \\?\ para que rutas largas del juego no fallen
+    // ruta local del archivo, con \\?\ en Windows para que rutas largas del juego no fallen
     private string Local(string rel)
     {
         string carpeta = Path.GetFullPath(raiz);
@@ -113,7 +115,7 @@ class Lanzador : Form
         // Rejects manifest paths that resolve outside the client folder, such as "../x".
         if (!completa.StartsWith(carpeta, StringComparison.OrdinalIgnoreCase))
             throw new Exception("Ruta fuera de la carpeta del cliente: " + rel);
-        return @"\\?\" + completa;
+        return PREFIJO_LARGO + completa;
     }
 
     private static string Sha256(string ruta)
@@ -252,9 +254,9 @@ class Lanzador : Form
                     throw new Exception("El archivo " + f[2] + " llegó dañado. Intenta de nuevo.");
                 }
 
-                // Local returns a \\?\ path, so the running executable is compared in that same
-                // form.
-                if (string.Equals(local, @"\\?\" + Path.GetFullPath(exePropio), StringComparison.OrdinalIgnoreCase))
+                // Local returns a path with PREFIJO_LARGO, so the running executable is compared in
+                // that same form.
+                if (string.Equals(local, PREFIJO_LARGO + Path.GetFullPath(exePropio), StringComparison.OrdinalIgnoreCase))
                 {
                     // no se puede pisar el .exe que está corriendo, pero sí renombrarlo
                     File.Move(exePropio, exePropio + ".old");
