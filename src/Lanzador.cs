@@ -44,7 +44,7 @@ class Lanzador : Form
     Lanzador()
     {
         raiz = AppDomain.CurrentDomain.BaseDirectory;
-        exePropio = Process.GetCurrentProcess().MainModule.FileName;
+        exePropio = Application.ExecutablePath;
 
         Text = "Lionheart";
         FormBorderStyle = FormBorderStyle.FixedDialog;
