@@ -230,8 +230,8 @@ class Lanzador : Form
                 string titulo = "Actualizando (" + (i + 1) + "/" + desfasados.Count + ")...";
 
                 using (WebClient wc = new WebClient())
+                using (ManualResetEvent listo = new ManualResetEvent(false))
                 {
-                    ManualResetEvent listo = new ManualResetEvent(false);
                     Exception error = null;
                     wc.DownloadProgressChanged += delegate(object s, DownloadProgressChangedEventArgs ev)
                     {
